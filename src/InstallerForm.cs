@@ -449,9 +449,9 @@ namespace SolviNo {
                                             _bar.Value = pct;
                                             _statusLbl.Text = T($"正在下载组件 {pct:0}%…", $"Downloading components {pct:0}%...");
                                             if (total > 0) {
-                                                _detailLbl.Text = $"{curMb:0.1} MB / {totMb:0.1} MB  ·  {speedMb:0.1} MB/s";
+                                                _detailLbl.Text = $"{curMb:0.0} MB / {totMb:0.0} MB  ·  {speedMb:0.0} MB/s";
                                             } else {
-                                                _detailLbl.Text = $"{curMb:0.1} MB  ·  {speedMb:0.1} MB/s";
+                                                _detailLbl.Text = $"{curMb:0.0} MB  ·  {speedMb:0.0} MB/s";
                                             }
                                         });
                                     }
