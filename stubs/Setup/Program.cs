@@ -15,10 +15,6 @@ namespace Setup {
                     File.AppendAllText(log, "launched\n");
                     return 0;
                 }
-                if (args[0] != "/S" && args[0] != "/P") {
-                    Console.Error.WriteLine("usage: setup.exe /S | /P");
-                    return 1;
-                }
                 Directory.CreateDirectory(dir);
                 File.Copy(typeof(Program).Assembly.Location, Path.Combine(dir, "EVNEREX.exe"), true);
                 File.AppendAllText(log, args[0] + "\n");
