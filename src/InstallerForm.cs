@@ -265,20 +265,21 @@ namespace SolviNo {
                         Arguments = _silent ? "/S" : "/P",
                         UseShellExecute = true
                     };
-                    var proc = Process.Start(psi);
-                    if (proc == null) throw new Exception(T("未能启动安装程序", "Failed to start installer"));
-                    await Task.Run(() => proc.WaitForExit());
-                    // The installer is deleted once it has exited, whether or not it succeeded, so
-                    // a later run always downloads it again.
-                    try { File.Delete(finalSetup); } catch { }
-                    if (proc.ExitCode != 0) {
-                        throw new Exception(T("安装未完成（退出码 " + proc.ExitCode + "），请重试", "Installation did not finish (exit code " + proc.ExitCode + ")."));
+                    using (var proc = Process.Start(psi)) {
+                        if (proc == null) throw new Exception(T("未能启动安装程序", "Failed to start installer"));
+                        await Task.Run(() => proc.WaitForExit());
+                        // The installer is deleted once it has exited, whether or not it succeeded, so
+                        // a later run always downloads it again.
+                        try { File.Delete(finalSetup); } catch { }
+                        if (proc.ExitCode != 0) {
+                            throw new Exception(T("安装未完成（退出码 " + proc.ExitCode + "），请重试", "Installation did not finish (exit code " + proc.ExitCode + ")."));
+                        }
                     }
 
                     if (!_silent) {
                         string exe = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "EVNEREX", "EVNEREX.exe");
                         if (File.Exists(exe)) {
-                            try { Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = true }); } catch { }
+                            try { Process.Start(new ProcessStartInfo { FileName = exe, WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = true })?.Dispose(); } catch { }
                         }
                     }
                     ExitCode = 0;
