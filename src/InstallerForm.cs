@@ -143,13 +143,11 @@ namespace SolviNo {
         }
 
         public async Task<int> RunHeadlessAsync() {
-            var tcs = new TaskCompletionSource<int>();
             _cts = new CancellationTokenSource();
             await ExecuteFlowAsync(_cts.Token);
             // The result is read after the flow has awaited to completion, so this returns the
             // final ExitCode.
-            tcs.TrySetResult(ExitCode);
-            return await tcs.Task;
+            return ExitCode;
         }
 
         private async void StartFlow() {
@@ -405,8 +403,8 @@ namespace SolviNo {
                             // sent. A server that ignores Range returns 200 with the whole body,
                             // and then the part file is truncated and rewritten from the start
                             // instead of appended to.
-                            bool resuming = (resp.StatusCode == System.Net.HttpStatusCode.PartialContent) && existing > 0;
-                            if (!resuming && resp.StatusCode != System.Net.HttpStatusCode.OK) {
+                            bool resuming = (resp.StatusCode == HttpStatusCode.PartialContent) && existing > 0;
+                            if (!resuming && resp.StatusCode != HttpStatusCode.OK) {
                                 resp.EnsureSuccessStatusCode();
                             }
                             long csize = resp.Content.Headers.ContentLength ?? 0L;
